@@ -14,8 +14,8 @@ public partial class ConfigurationGeneratorService
     {
         try
         {
-            // FirstAsync throws when no settings row exists. The catch below then swallows it,
-            // nothing is written and the running config stays as it was.
+            // FirstAsync throws when no settings row exists. The catch below prints it and throws
+            // it on to the caller; nothing is written and the running config stays as it was.
             WsgGlobalSettings globalSettings = await _context.GlobalSettings.AsNoTracking().FirstAsync();
             List<WsgFrontend> frontendRules = await _context.Frontends.AsNoTracking().ToListAsync();
             List<WsgBackend> backendRules = await _context.Backends.AsNoTracking().ToListAsync();
@@ -163,6 +163,7 @@ public partial class ConfigurationGeneratorService
             Console.WriteLine(e.Message);
             Console.WriteLine(e.StackTrace);
             Console.WriteLine("--------------");
+            throw;
         }
     }
 }

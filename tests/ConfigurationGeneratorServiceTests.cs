@@ -118,7 +118,7 @@ public class ConfigurationGeneratorServiceTests
     }
 
     [Fact]
-    public async Task GenerateAndApplyWithoutSettingsKeepsTheConfigurationAsItWas()
+    public async Task GenerateAndApplyWithoutSettingsFailsAndKeepsTheConfigurationAsItWas()
     {
         using WsgDbContext context = NewDatabase();
         context.Certificates.Add(new WsgCertificate { Hostname = "www.example.com", Data = [1] });
@@ -131,7 +131,7 @@ public class ConfigurationGeneratorServiceTests
         }
         IConfigurationRoot configuration = GeneratedConfiguration();
 
-        await new ConfigurationGeneratorService(context, configuration).GenerateAndApply();
+        await Assert.ThrowsAsync<InvalidOperationException>(new ConfigurationGeneratorService(context, configuration).GenerateAndApply);
 
         Assert.Equal(previous, File.ReadAllText(_generatedPath));
         Assert.Equal("old", configuration["ReverseProxy:Routes:old:ClusterId"]);

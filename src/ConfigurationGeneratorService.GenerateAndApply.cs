@@ -129,16 +129,16 @@ public partial class ConfigurationGeneratorService
                 yarpConfiguration.ReverseProxy.Routes[frontendRule.Id.ToString()].Transforms = new JArray(allFlags.ToArray());
             }
 
-            foreach (WsgBackend certificate in backendRules)
+            foreach (WsgBackend backendRule in backendRules)
             {
                 // Each cluster holds one destination, keyed by the backend's Name.
-                yarpConfiguration.ReverseProxy.Clusters[certificate.Id.ToString()] = new JObject();
-                yarpConfiguration.ReverseProxy.Clusters[certificate.Id.ToString()].Destinations = new JObject();
-                yarpConfiguration.ReverseProxy.Clusters[certificate.Id.ToString()].Destinations[certificate.Name.ToString()] = new JObject();
-                yarpConfiguration.ReverseProxy.Clusters[certificate.Id.ToString()].Destinations[certificate.Name.ToString()].Address = certificate.Address.ToString();
-                yarpConfiguration.ReverseProxy.Clusters[certificate.Id.ToString()].HttpRequest = new JObject();
+                yarpConfiguration.ReverseProxy.Clusters[backendRule.Id.ToString()] = new JObject();
+                yarpConfiguration.ReverseProxy.Clusters[backendRule.Id.ToString()].Destinations = new JObject();
+                yarpConfiguration.ReverseProxy.Clusters[backendRule.Id.ToString()].Destinations[backendRule.Name.ToString()] = new JObject();
+                yarpConfiguration.ReverseProxy.Clusters[backendRule.Id.ToString()].Destinations[backendRule.Name.ToString()].Address = backendRule.Address.ToString();
+                yarpConfiguration.ReverseProxy.Clusters[backendRule.Id.ToString()].HttpRequest = new JObject();
                 // Newtonsoft serializes this as "00:10:00".
-                yarpConfiguration.ReverseProxy.Clusters[certificate.Id.ToString()].HttpRequest.ActivityTimeout = TimeSpan.FromMinutes(10);
+                yarpConfiguration.ReverseProxy.Clusters[backendRule.Id.ToString()].HttpRequest.ActivityTimeout = TimeSpan.FromMinutes(10);
             }
             // Outside a Windows service the root stays null, and Path.Join then leaves "./..."
             // relative to the current directory. A service instead resolves against the executable
@@ -152,9 +152,9 @@ public partial class ConfigurationGeneratorService
             }
             // Reload runs only after the JSON and every certificate file are on disk, so the
             // reloaded config never points at a certificate path that has not been written.
-            if (_configuration is IConfigurationRoot p)
+            if (_configuration is IConfigurationRoot configurationRoot)
             {
-                p.Reload();
+                configurationRoot.Reload();
             }
         }
         catch (Exception e)

@@ -98,8 +98,8 @@ public partial class ConfigurationGeneratorService
                 yarpConfiguration.ReverseProxy.Routes[frontendRule.Id.ToString()].ClusterId = frontendRule.BackendId.ToString();
                 yarpConfiguration.ReverseProxy.Routes[frontendRule.Id.ToString()].AuthorizationPolicy = frontendRule.Policy.ToString();
                 yarpConfiguration.ReverseProxy.Routes[frontendRule.Id.ToString()].Match = new JObject();
-                yarpConfiguration.ReverseProxy.Routes[frontendRule.Id.ToString()].Match.Path = frontendRule.Path.ToString();
-                yarpConfiguration.ReverseProxy.Routes[frontendRule.Id.ToString()].Match.Hosts = new JArray(frontendRule.Host.ToString());
+                yarpConfiguration.ReverseProxy.Routes[frontendRule.Id.ToString()].Match.Path = frontendRule.Path;
+                yarpConfiguration.ReverseProxy.Routes[frontendRule.Id.ToString()].Match.Hosts = new JArray(frontendRule.Host);
 
                 yarpConfiguration.ReverseProxy.Routes[frontendRule.Id.ToString()].Transforms = new JArray();
                 // A missing HeaderFlags becomes a default container. This changes only the
@@ -134,8 +134,8 @@ public partial class ConfigurationGeneratorService
                 // Each cluster holds one destination, keyed by the backend's Name.
                 yarpConfiguration.ReverseProxy.Clusters[backendRule.Id.ToString()] = new JObject();
                 yarpConfiguration.ReverseProxy.Clusters[backendRule.Id.ToString()].Destinations = new JObject();
-                yarpConfiguration.ReverseProxy.Clusters[backendRule.Id.ToString()].Destinations[backendRule.Name.ToString()] = new JObject();
-                yarpConfiguration.ReverseProxy.Clusters[backendRule.Id.ToString()].Destinations[backendRule.Name.ToString()].Address = backendRule.Address.ToString();
+                yarpConfiguration.ReverseProxy.Clusters[backendRule.Id.ToString()].Destinations[backendRule.Name] = new JObject();
+                yarpConfiguration.ReverseProxy.Clusters[backendRule.Id.ToString()].Destinations[backendRule.Name].Address = backendRule.Address;
                 yarpConfiguration.ReverseProxy.Clusters[backendRule.Id.ToString()].HttpRequest = new JObject();
                 // Newtonsoft serializes this as "00:10:00".
                 yarpConfiguration.ReverseProxy.Clusters[backendRule.Id.ToString()].HttpRequest.ActivityTimeout = TimeSpan.FromMinutes(10);
